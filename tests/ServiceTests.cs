@@ -2,8 +2,8 @@
 // on the rows of tests/data.sql.
 using System;
 using System.IO;
-using System.Linq;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -16,7 +16,7 @@ namespace wsProtocolo.Tests
     public class ServiceTests
     {
         static readonly HttpClient Http = new HttpClient();
-        static readonly string Url = Environment.GetEnvironmentVariable("SERVICE_URL") ?? "http://127.0.0.1:8080/Service1.asmx";
+        static readonly string Url = "http://127.0.0.1:8080/Service1.asmx";
         static readonly XNamespace Ns = "http://ws.example/";
 
         static async Task<string> Call(string operation, params (string Name, string Value)[] args)
