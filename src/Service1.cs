@@ -36,10 +36,10 @@ namespace wsProtocolo
             FbConnection con = new FbConnection(ConexaoFB);
             con.Open();
 
-            string wh_protocolo = "";
-            if (Chave.Trim() != "")
+            string wh_protocolo = " AND COALESCE(P.CHAVE_WEB_PRT,'') = @Chave";
+            if (Chave == null || Chave.Trim() == "")
             {
-                wh_protocolo = wh_protocolo + " AND P.CHAVE_WEB_PRT = @Chave";
+                Chave = "";
             }
 
             string sql = "SELECT P.CODIGO_PRT, P.EXERCICIO_PRT, COALESCE(P.CHAVE_WEB_PRT,'') CHAVE_WEB_PRT, "+
@@ -67,9 +67,15 @@ namespace wsProtocolo
                 cmd.Parameters.AddWithValue("@Chave", Chave);
             }
             FbDataAdapter da = new FbDataAdapter(cmd);
-            da.Fill(dt);
-            da.Dispose();
-            con.Close();
+            try
+            {
+                da.Fill(dt);
+            }
+            finally
+            {
+                da.Dispose();
+                con.Close();
+            }
             cmd.Dispose();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -122,10 +128,15 @@ namespace wsProtocolo
             cmd.Parameters.AddWithValue("@Protocolo", Protocolo);
             cmd.Parameters.AddWithValue("@Exercicio", Exercicio);
             FbDataAdapter da = new FbDataAdapter(cmd);
-            da.Fill(dt);
-
-            da.Dispose();
-            con.Close();
+            try
+            {
+                da.Fill(dt);
+            }
+            finally
+            {
+                da.Dispose();
+                con.Close();
+            }
             cmd.Dispose();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();

@@ -72,9 +72,9 @@ namespace wsProtocolo.Tests
         }
 
         [Fact]
-        public async Task JProtocolo_with_blank_chave_applies_no_key_and_gives_empty_strings_for_missing_values()
+        public async Task JProtocolo_with_blank_chave_opens_only_a_protocol_without_key_and_gives_empty_strings_for_missing_values()
         {
-            Assert.Equal(1, Unzip(await Protocolo("10", " ")).GetArrayLength());
+            Assert.Equal(0, Unzip(await Protocolo("10", " ")).GetArrayLength());
 
             var row = Assert.Single(Unzip(await Protocolo("11", "")).EnumerateArray());
             Assert.Equal("20/11/2026", row.GetProperty("DATA_PRT").GetString());
