@@ -93,7 +93,6 @@ namespace wsProtocolo
             }
             dt.Dispose();
 
-            serializer = new JavaScriptSerializer();
             return jZip(serializer.Serialize(rows));
         }
 
@@ -154,7 +153,6 @@ namespace wsProtocolo
             }
             dt.Dispose();
 
-            serializer = new JavaScriptSerializer();
             return jZip(serializer.Serialize(rows));
         }
 
